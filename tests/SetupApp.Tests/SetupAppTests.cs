@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace SetupApp.Tests
@@ -38,13 +38,13 @@ namespace SetupApp.Tests
         [Fact]
         public void RunCommandLogsOutputAndErrors()
         {
-            var output = new ArrayList();
-            var errors = new ArrayList();
+            var output = new List<string>();
+            var errors = new List<string>();
             var manager = new SystemCommandManager { LogOutputAction = s => output.Add(s), LogErrorAction = s => errors.Add(s) };
             Assert.True(manager.RunCommand("sh", "-c \"echo one; echo two; echo bad >&2\"", 10000));
-            Assert.Contains("命令行输出：one", output.Cast<string>());
-            Assert.Contains("命令行输出：two", output.Cast<string>());
-            Assert.Equal(new[] { "命令行错误：bad" }, errors.Cast<string>());
+            Assert.Contains("命令行输出：one", output);
+            Assert.Contains("命令行输出：two", output);
+            Assert.Equal(new[] { "命令行错误：bad" }, errors);
             Assert.Equal("bad", manager.ErrorMessage);
         }
 
