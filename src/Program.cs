@@ -206,9 +206,9 @@ namespace SetupApp
 
         private void OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            if ((!(LogOutputAction == null)) & (!string.IsNullOrEmpty(e.Data)))
+            if (LogOutputAction != null && !string.IsNullOrEmpty(e.Data))
             {
-                LogOutputAction(("命令行输出：" + e.Data));
+                LogOutputAction("命令行输出：" + e.Data);
             }
             _lockOutput = false;
         }
