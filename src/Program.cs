@@ -236,8 +236,8 @@ namespace SetupApp
             p.StartInfo.CreateNoWindow = true;
             p.EnableRaisingEvents = true;
             p.StartInfo.WorkingDirectory = this.WorkingDirectory;
-            p.OutputDataReceived += new DataReceivedEventHandler(OutputDataReceived);
-            p.ErrorDataReceived += new DataReceivedEventHandler(ErrorDataReceived);
+            p.OutputDataReceived += OutputDataReceived;
+            p.ErrorDataReceived += ErrorDataReceived;
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
